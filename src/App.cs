@@ -18,6 +18,9 @@ namespace Dradevel.Windows {
                     // FileShare.None makes a second open throw IOException. Only the open handle
                     // locks, so a file left behind by a crash doesn't block startup.
                     single = new FileStream(Path.Combine(profile.home, "running.lock"), FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
+                    // Mono checks FileShare only inside one process, so a record lock holds off a
+                    // second process too.
+                    single.Lock(0, 1);
                 } catch (IOException) {
                     MessageBox.Show("Dradevel is already open. Use its notification-area icon to show the window.", "Dradevel");
                     return;
