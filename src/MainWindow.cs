@@ -36,11 +36,11 @@ namespace Dradevel.Windows {
             var title = LabelAt(pairing, "Connect your Dradevel account", 24, 17, 520, 35); title.Font = new Font(Font.FontFamily, 16F, FontStyle.Bold);
             LabelAt(pairing, "Account", 24, 62, 530, 24);
             hosts.DropDownStyle = ComboBoxStyle.DropDownList; hosts.AccessibleName = "Dradevel server"; hosts.SetBounds(24, 96, 300, 32);
-            hosts.Items.Add(profile.fixture ?? "https://files-service.example");
+            hosts.Items.Add(profile.fixture ?? Profile.Primary);
             // The mirror host is offered only when no fixture host is set.
-            if (profile.fixture == null && !hosts.Items.Contains("https://files-mirror.example")) hosts.Items.Add("https://files-mirror.example");
+            if (profile.fixture == null && !hosts.Items.Contains(Profile.Pilot)) hosts.Items.Add(Profile.Pilot);
             hosts.SelectedIndex = 0; pairing.Controls.Add(hosts);
-            ButtonAt(pairing, "Get pairing code ↗", 340, 92, 184, (_, __) => Open((string)hosts.SelectedItem + "/account"));
+            ButtonAt(pairing, "Get pairing code ↗", 340, 92, 184, (_, __) => Open((string)hosts.SelectedItem + Profile.AccountPath));
             LabelAt(pairing, "Pairing code", 24, 155, 480, 24);
             code.UseSystemPasswordChar = true; code.AccessibleName = "Pairing code"; code.SetBounds(24, 184, 300, 35); code.MaxLength = 64; pairing.Controls.Add(code);
             connect = ButtonAt(pairing, "Connect PC", 340, 180, 184, async (_, __) => await Connect()); connect.BackColor = Green;
