@@ -67,7 +67,9 @@ namespace Dradevel.Windows {
         /// cleared.
         /// </summary>
         private void Quit() { if (busy) { exiting = true; Hide(); timer.Stop(); } else { exiting = true; Close(); } }
-        private void Open(string target) { try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); } catch (Exception e) { Status(e.Message); } }
+        // Mono's shell execute gives up before trying xdg-open, so off Windows xdg-open is started
+        // directly.
+        private void Open(string target) { try { Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + target + "\"") : new ProcessStartInfo(target) { UseShellExecute = true }); } catch (Exception e) { Status(e.Message); } }
         private void Reveal() { Show(); WindowState = FormWindowState.Normal; Activate(); }
         /// <summary>
         /// NotifyIcon.Text throws on .NET Framework when longer than 63 characters, so the tooltip
