@@ -28,8 +28,7 @@ public class ModelTests
     [Fact]
     public void RestoreKeepsThePairingOnlyForTheSameServer()
     {
-        var pc = new Profile(Args()); string run = Path.GetFileName(Path.GetDirectoryName(pc.home));
-        pc.Connect(Origin, Code());
+        var pc = Paired(); string run = Path.GetFileName(Path.GetDirectoryName(pc.home));
         var again = new Profile(Args(run)); again.Restore();
         Assert.Equal(pc.session.token, again.session.token);
         Assert.Equal(pc.location.root, again.location.root);
