@@ -216,7 +216,7 @@ sealed class Sync
     {
         // Names that Windows trims or cannot create are refused: trailing spaces or dots, invalid
         // characters, and the internal folder name.
-        if (string.IsNullOrEmpty(name) || name == "." || name == ".." || name.Equals(".dradevel-system", StringComparison.OrdinalIgnoreCase) || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name.TrimEnd(' ', '.') != name) return false;
+        if (string.IsNullOrEmpty(name) || name == "." || name == ".." || name.Equals(Profile.InternalDir, StringComparison.OrdinalIgnoreCase) || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name.TrimEnd(' ', '.') != name) return false;
         // Reserved device names are refused with or without an extension, including
         // superscript-digit variants.
         return !Regex.IsMatch(name, @"^(CON|PRN|AUX|NUL|CONIN\$|CONOUT\$|(?:COM|LPT)[1-9¹²³])\s*(\.|$)", RegexOptions.IgnoreCase);
@@ -228,7 +228,7 @@ sealed class Sync
         var comparer = StringComparer.OrdinalIgnoreCase;
         // Lookups ignore case because Windows names do. Two entries that differ only in case count
         // as one name.
-        var local = Directory.GetFileSystemEntries(dir).Select(Path.GetFileName).Where(name => !comparer.Equals(name, ".dradevel-system")).ToLookup(name => name, comparer);
+        var local = Directory.GetFileSystemEntries(dir).Select(Path.GetFileName).Where(name => !comparer.Equals(name, Profile.InternalDir)).ToLookup(name => name, comparer);
         var remote = children[parent].ToLookup(item => item.name, comparer);
         foreach (var name in remote.Select(g => g.Key).Union(local.Select(g => g.Key), comparer))
         {
