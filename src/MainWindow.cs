@@ -124,14 +124,13 @@ namespace Dradevel.Windows {
             // without any request to the server.
             if (profile.session.until <= DateTime.UtcNow.Ticks) { profile.Disconnect(); activity.Items.Clear(); UpdateView(); Status("Pairing expired. Get a fresh code to reconnect."); return; }
             busy = true; UpdateView(); Status("Syncing…");
-            Sync result = null; string text = null;
             try {
-                result = await Task.Run<Sync>(() => {
+                var result = await Task.Run(() => {
                     var sync = new Sync(profile, Note); sync.Run(); return sync;
                 });
                 // Pending items are reported ahead of conflicts, and "Up to date" only shows when
                 // both counts are zero.
-                text = result.held > 0 ? result.held + " pending · See recent activity" : result.conflicts > 0 ? "Both versions saved · Conflict copies will sync next" : "Up to date";
+                string text = result.held > 0 ? result.held + " pending · See recent activity" : result.conflicts > 0 ? "Both versions saved · Conflict copies will sync next" : "Up to date";
                 Status((paused ? "Paused · " : "") + text + " · " + DateTime.Now.ToShortTimeString());
             } catch (Exception e) { Failure(e, false); } finally {
                 busy = false; UpdateView(); if (exiting) Close();
